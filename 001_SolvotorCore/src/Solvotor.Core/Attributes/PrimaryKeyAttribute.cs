@@ -1,0 +1,9 @@
+using System;
+
+namespace Solvotor.Core.Attributes
+{
+    [AttributeUsage(AttributeTargets.Property)]
+    public class PrimaryKeyAttribute : Attribute
+    {
+    }
+}
