@@ -16,8 +16,8 @@ public static class Globals
 
     public static Color PColorBackgnd { get; } = Color.FromArgb("#F8F9FA");
 
-    public const string BaseUrl = "https://api.sensorhub.example/";
-    public const string LiveViewUrl = "https://portal.sensorhub.example/status.aspx?TransID=@custid&uID=@uid";
+    public static string BaseUrl = "https://api.sensorhub.example/";
+    public static string LiveViewUrl = "https://portal.sensorhub.example/status.aspx?TransID=@custid&uID=@uid";
 
     private static string activeFooterPage = "Sensors";
     public static string ActiveFooterPage

@@ -10,7 +10,7 @@ namespace ObdaLia.Services
         public ApiService()
         {
             _httpClient = new HttpClient();
-            _httpClient.BaseAddress = new Uri("https://sensorapi.example/");
+            _httpClient.BaseAddress = new Uri(Globals.BaseUrl);
             _httpClient.Timeout = TimeSpan.FromSeconds(30);
         }
 

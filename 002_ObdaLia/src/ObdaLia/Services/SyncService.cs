@@ -73,6 +73,8 @@ namespace ObdaLia.Services
                         hasMoreData = false; 
                     }
                 }
+
+                await _dbService.CleanupLocalDatabaseAsync(Preferences.Default.Get("LocalDaysToKeep", 7));
             }
             catch (Exception ex)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using EstiaBusiness.DataModel.Base;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Networking;
@@ -65,7 +64,7 @@ public partial class OnLineDataPage : ContentPage
                         ?? "";
 
         // Build URL from the placeholders
-        TargetUrl = "https://portal.example/status.aspx?TransID=@custid&uID=@uid"
+        TargetUrl = Globals.LiveViewUrl
             .Replace("@custid", custId)
             .Replace("@uid", userId);
 

@@ -1,6 +1,4 @@
-using Solvotor.Core.Interfaces;
 using Solvotor.Core.Models;
-using Estia.Sensors;
 using ObdaLia.Services;
 using ObdaLia.ViewModels;
 using Microsoft.Maui.Storage;
@@ -14,17 +12,6 @@ namespace ObdaLia.UI
         {
             InitializeComponent();
             _viewModel = viewModel;
-            BindingContext = _viewModel;
-            this.Loaded += RecordingPage_Loaded;
-        }
-        private ApiService _apiService;
-        private SyncService _syncService;
-        public RecordingPage(SyncService syncService, ApiService apiService)
-        {
-            _apiService = apiService;
-            _syncService = syncService;
-            InitializeComponent();
-            _viewModel = new RecordingPageViewModel(_apiService, _syncService);
             BindingContext = _viewModel;
             this.Loaded += RecordingPage_Loaded;
         }

@@ -1,4 +1,5 @@
 using ObdaLia.Platforms.Android.Bluetooth;
+using ObdaLia.Pages;
 
 namespace ObdaLia.UI
 {
@@ -102,7 +103,7 @@ namespace ObdaLia.UI
                 context.StopService(serviceIntent);
 
                 // 2. Εξαναγκαστική διαγραφή της βάσης δεδομένων μόνο σε αυτή την περίπτωση
-                string dbPath = Path.Combine(FileSystem.AppDataDirectory, "SolvotorLocal.db3");
+                string dbPath = Path.Combine(FileSystem.AppDataDirectory, "EstiaLocal.db3");
                 try
                 {
                     if (File.Exists(dbPath))

@@ -24,7 +24,7 @@ namespace ObdaLia.ViewModels
             {
                 _sensorMac = value;
                 OnPropertyChanged(nameof(SensorMac));
-                LoadHistory();
+                IsRefreshing = true; // το RefreshView εκτελεί το LoadHistoryCommand
             }
         }
 

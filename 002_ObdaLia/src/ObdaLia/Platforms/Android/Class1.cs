@@ -9,7 +9,7 @@ namespace ObdaLia.Platforms.Android
         // Κλειδί για να θυμόμαστε το URL αν γυρίσουμε από τις Ρυθμίσεις
         private const string PendingUrlKey = "PendingUpdateUrl";
 
-        private static readonly string ApiUrl = "https://sensorapi.example/api/Account/androidversion";
+        private static string ApiUrl => Globals.BaseUrl + "api/Account/androidversion";
         public static async Task CheckForUpdateAsync(global::Android.Content.Context context)
         {
            

@@ -130,6 +130,13 @@ namespace ObdaLia.ViewModels
             });
         }
 
+        public async Task InitializeAsync()
+        {
+            RestoreRecordingState();
+            await UpdatePendingCount();
+            await StartScanningOnly();
+        }
+
         public void RestoreRecordingState()
         {
             // Έλεγχος αποθήκευσης

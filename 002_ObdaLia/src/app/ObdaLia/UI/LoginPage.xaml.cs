@@ -48,9 +48,9 @@ public partial class LoginPage : ContentPage
                 DeviceName = deviceName,
                 thVersion = "1"
             };
-            loginReq.AdditionalInfo.Add(EnLoginRequestAdditionalInfo.VersionString.ToString(), AppInfo.Current.VersionString);
-            loginReq.AdditionalInfo.Add(EnLoginRequestAdditionalInfo.AndroidUniqueId.ToString(), deviceId);
-            loginReq.AdditionalInfo.Add(EnLoginRequestAdditionalInfo.AndroidDeviceName.ToString(), deviceName);
+            loginReq.AdditionalInfo.Add(EnLoginRequestAdditionalInfo.AppVersion.ToString(), AppInfo.Current.VersionString);
+            loginReq.AdditionalInfo.Add(EnLoginRequestAdditionalInfo.DeviceID.ToString(), deviceId);
+            loginReq.AdditionalInfo.Add(EnLoginRequestAdditionalInfo.DeviceName.ToString(), deviceName);
             // Καλούμε το ApiService μας
             ApiService api = new ApiService();
             LoginResponse? response = await api.LoginAsync(loginReq);
@@ -60,7 +60,7 @@ public partial class LoginPage : ContentPage
                 // ΕΠΙΤΥΧΙΑ! Αποθηκεύουμε το CustomerID για να το στέλνουμε πάντα το επόμενες εντολές
                 Preferences.Default.Set("CustomerID", response.CustomerId.ToString());
                 Preferences.Default.Set("CustomerName", response.CompanyName); // Αποθηκεύουμε και το όνομα της εταιρείας
-                Preferences.Default.Set(ENPrefs.AllowGps.ToString(), response.AdditionalInfo.GetValueOrDefault(ENPrefs.AllowGps.ToString(), "0")); // Αποθηκεύουμε αν επιτρέπεται το GPS
+                Preferences.Default.Set(ENPrefs.AllowGps.ToString(), response.AdditionalInfo.GetValueOrDefault(EnLoginResponseAdditionalInfo.AllowGPS.ToString(), "0")); // Αποθηκεύουμε αν επιτρέπεται το GPS
                 Preferences.Default.Set(ENPrefs.UserID.ToString(), response.UserID.ToString(), "");
 
                 await DisplayAlert("Επιτυχία", $"Καλώς ήρθες {response.CompanyName}", "OK");

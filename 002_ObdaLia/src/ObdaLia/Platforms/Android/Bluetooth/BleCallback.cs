@@ -122,7 +122,7 @@ namespace ObdaLia.Platforms.Android.Bluetooth
                     break;
                 case 0x0D: // Combined Temp & Hum
                     temp = ((data[15] << 8) | data[14]) / 10.0;
-                    if (temp > 600) temp -= 6555;
+                    if (temp > 600) temp -= 6553.6;
                     hum = ((data[17] << 8) | data[16]) / 10.0;
                     break;
             }
@@ -153,7 +153,7 @@ namespace ObdaLia.Platforms.Android.Bluetooth
         private SensorLog ParseATC(byte[] data, string mac)
         {
             double temp = ((data[6] << 8) | data[7]) / 10.0;
-            if (temp > 600) temp -= 6555;
+            if (temp > 600) temp -= 6553.6;
             double hum = data[8];
             int batt = data[9];
 
