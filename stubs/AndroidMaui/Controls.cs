@@ -498,7 +498,6 @@ namespace Microsoft.Maui.Controls
             var result = WebNavigationResult.Success;
             try
             {
-                if (!Phone.Online) throw new HttpRequestException("no network");
                 (Lines, Links) = Html.ToText(await Phone.Http.GetStringAsync(url), new Uri(url));
             }
             catch (Exception)

@@ -127,6 +127,7 @@ namespace StandIn
             var device = System.Environment.GetEnvironmentVariable("OBDALIA_DEVICE");
             Folder = Directory.CreateDirectory(string.IsNullOrEmpty(device) ? ".device" : device).FullName;
             Reset();
+            HttpClient.DefaultProxy = new NetworkSwitch();
             var previous = SynchronizationContext.Current;
             Ui = new UiContext();
             SynchronizationContext.SetSynchronizationContext(Ui);
@@ -226,7 +227,6 @@ namespace StandIn
             {
                 try
                 {
-                    if (!Online) throw new HttpRequestException("no network");
                     var bytes = await Http.GetByteArrayAsync(url);
                     Directory.CreateDirectory(Path.GetDirectoryName(file));
                     await File.WriteAllBytesAsync(file, bytes);
@@ -382,10 +382,17 @@ namespace StandIn
 
         private static void PrintScreen()
         {
-            var page = Screen;
-            if (page == null) return;
-            Say($"== {page.Title ?? page.GetType().Name} ==");
-            Print(page, "");
+            try
+            {
+                var page = Screen;
+                if (page == null) return;
+                Say($"== {page.Title ?? page.GetType().Name} ==");
+                Print(page, "");
+            }
+            catch (Exception e)
+            {
+                Say($"CRASH {e.GetType().Name}: {e.Message}");
+            }
         }
 
         private static void Print(Element element, string indent)
@@ -433,6 +440,14 @@ namespace StandIn
             }
             foreach (var child in element.LogicalChildren) Print(child, indent);
         }
+    }
+
+    // With the network off every request of the app goes to a closed port on this machine, and fails.
+    internal sealed class NetworkSwitch : IWebProxy
+    {
+        public ICredentials Credentials { get; set; }
+        public Uri GetProxy(Uri destination) => new Uri("http://127.0.0.1:9/");
+        public bool IsBypassed(Uri host) => Phone.Online;
     }
 
     // The web view's page as text: block elements become lines, links are shown as [text].

@@ -122,6 +122,8 @@ namespace Microsoft.Maui.Controls.Xaml
                     if (value is Element element && target is Element parent) element.Parent = parent;
                     if (property.GetValue(target) is IList list)
                         list.Add(value);
+                    else if (property.GetValue(target) is ResourceDictionary dictionary && value is not ResourceDictionary)
+                        AddContent(dictionary, value, child);
                     else
                         property.SetValue(target, value);
                 }

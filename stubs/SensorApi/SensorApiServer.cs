@@ -1,7 +1,7 @@
 // Stand-in for the Solvotor sensor API (not the real server): a small in-memory replacement
 // for the endpoints the ObdaLia app calls (login, devices, sync upload, status page, Android
 // update check and APK downloads). Customers, users, devices and the Android version come from
-// a JSON data file; logged-in device ids and uploaded readings are kept in memory only.
+// a JSON data file; the logged-in device ids are kept in logins.json beside it, uploaded readings in memory only.
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -42,6 +42,7 @@ namespace SensorApi
         private readonly SensorData _data;
         private readonly string _downloadsDirectory;
         private readonly FileExtensionContentTypeProvider _contentTypes = new();
+        private readonly string _loginsFile;
         private readonly Dictionary<string, int> _loggedInDevices = new();
         private readonly Dictionary<int, List<SensorDataPoint>> _readings = new();
         private readonly object _lock = new();
@@ -54,6 +55,11 @@ namespace SensorApi
             DataDirectory = Path.GetDirectoryName(dataFile)!;
             _downloadsDirectory = Path.Combine(DataDirectory, "downloads");
             _contentTypes.Mappings[".apk"] = "application/vnd.android.package-archive";
+            _loginsFile = Path.Combine(DataDirectory, "logins.json");
+            if (File.Exists(_loginsFile))
+            {
+                _loggedInDevices = JsonSerializer.Deserialize<Dictionary<string, int>>(File.ReadAllText(_loginsFile)) ?? new();
+            }
         }
 
         public string DataDirectory { get; }
@@ -74,6 +80,7 @@ namespace SensorApi
                 lock (_lock)
                 {
                     _loggedInDevices[request.DeviceID] = user.CustomerId;
+                    File.WriteAllText(_loginsFile, JsonSerializer.Serialize(_loggedInDevices));
                 }
             }
             var response = new LoginResponse
