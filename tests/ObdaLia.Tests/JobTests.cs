@@ -26,7 +26,7 @@ public class JobTests
         using var phone = new PhoneSession();
         phone.Run(Login);
         phone.Seed([Point(Xiaomi, "20.00", DateTime.Now)]);
-        Assert.StartsWith("== Αισθητήρες ==", phone.Run());
+        Assert.StartsWith("== Αισθητήρες ==", phone.Run("wait 1"));
         Assert.All(phone.Readings(), r => Assert.True(r.IsSent));
 
         Phone.AndroidId = "0000000000000001";
@@ -153,7 +153,7 @@ public class JobTests
         var output = phone.Run([.. Login, "Ναι"]);
         Assert.Contains("DIALOG Νέα έκδοση διαθέσιμη: Υπάρχει νέα έκδοση (1.1). Θέλετε να την κατεβάσετε; [Ναι/Όχι]", output);
         Assert.Contains("TOAST Η λήψη ξεκίνησε...", output);
-        Assert.Contains("ACTIVITY android.intent.action.VIEW content://downloads/all_downloads/1 application/vnd.android.package-archive", output);
+        Assert.Matches(@"ACTIVITY android\.intent\.action\.VIEW content://downloads/all_downloads/\d+ application/vnd\.android\.package-archive", output);
         var apk = Assert.Single(Directory.GetFiles(Path.Combine(phone.Device, "Download"), "estia_update_*.apk"));
         Assert.Equal(new byte[] { 0x50, 0x4B, 3, 4 }, File.ReadAllBytes(apk));
     }

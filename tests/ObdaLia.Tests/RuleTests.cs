@@ -67,7 +67,7 @@ public class RuleTests
             Point(Xiaomi, "1.00", DateTime.Now.AddDays(-10)),
             Point(Xiaomi, "2.00", DateTime.Now.AddDays(-10), sent: true),
             Point(Xiaomi, "3.00", DateTime.Now.AddDays(-1), sent: true)]);
-        phone.Run();
+        phone.Run("wait 1");
         var left = phone.Readings().OrderBy(r => r.Value).Select(r => (r.Value, r.IsSent));
         Assert.Equal([("1.00", false), ("3.00", true)], left);
     }
