@@ -307,7 +307,7 @@ namespace Android.Content
 
         public Intent SetComponent(ComponentName component)
         {
-            ComponentType = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
+            ComponentType = Android.App.Application.Context.GetType().Assembly.GetTypes()
                 .FirstOrDefault(t => t.GetCustomAttribute<Android.App.ServiceAttribute>()?.Name == component.ClassName);
             return this;
         }
