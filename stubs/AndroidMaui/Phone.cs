@@ -31,7 +31,6 @@ namespace StandIn
             if (!Closed) _queue.Add((d, state));
         }
 
-        public override void Send(SendOrPostCallback d, object state) => Post(d, state);
         public override void OperationStarted() => Interlocked.Increment(ref _operations);
         public override void OperationCompleted() => Interlocked.Decrement(ref _operations);
         public override SynchronizationContext CreateCopy() => this;
