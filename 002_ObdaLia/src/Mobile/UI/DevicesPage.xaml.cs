@@ -24,7 +24,7 @@ public partial class DevicesPage : ContentPage
     {
         var d = (DeviceInfoDto)((BindableObject)sender).BindingContext;
         if (d != null && !string.IsNullOrEmpty(d.Mac))
-            await Shell.Current.GoToAsync($"{nameof(HistoryPage)}?mac={d.Mac}&DevName={d.Description}");
+            await Shell.Current.GoToAsync($"{nameof(HistoryPage)}?mac={d.Mac}&DevName={Uri.EscapeDataString(d.Description ?? "")}");
     }
 
     protected override async void OnAppearing()

@@ -24,6 +24,7 @@ namespace ObdaLia.UI
             bool isAllowed = allowedIdsRaw == "1";
 
             GpsEnabledSwitch.IsEnabled = isAllowed; // Εφαρμογή απενεργοποίησης στο UI
+            GpsEnabledSwitch.IsToggled = Preferences.Default.Get("GpsEnabled", false);
 
             if (!isAllowed)
             {
@@ -32,7 +33,6 @@ namespace ObdaLia.UI
 
             CustomerNameLabel.Text = Preferences.Default.Get("CustomerName", "Δεν βρέθηκε όνομα");
             CustomerIdLabel.Text = Preferences.Default.Get("CustomerID", "0");
-            GpsEnabledSwitch.IsToggled = Preferences.Default.Get("GpsEnabled", false);
             // --- ΦΟΡΤΩΣΗ ΠΑΡΑΜΕΤΡΩΝ ---
             int interval = Preferences.Default.Get("RecordingInterval", 240);
             int retention = Preferences.Default.Get("LocalDaysToKeep", 7);
@@ -56,9 +56,9 @@ namespace ObdaLia.UI
                 int.TryParse(ApiSyncIntervalEntry.Text, out int apiSyncMin))
             {
                 // Έλεγχος ορίων
-                if (val < 30)
+                if (val < MinInterval)
                 {
-                    await DisplayAlert("Σφάλμα", "Το διάστημα καταγραφής πρέπει να είναι τουλάχιστον 30 δευτερόλεπτα.", "OK");
+                    await DisplayAlert("Σφάλμα", $"Το διάστημα καταγραφής πρέπει να είναι τουλάχιστον {MinInterval} δευτερόλεπτα.", "OK");
                     return;
                 }
                 if (keepDays < MinRetention)

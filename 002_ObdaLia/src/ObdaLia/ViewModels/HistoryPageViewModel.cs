@@ -74,6 +74,7 @@ namespace ObdaLia.ViewModels
             }
             catch (Exception)
             {
+                await Application.Current.MainPage.DisplayAlert("Σφάλμα", "Δεν ήταν δυνατή η φόρτωση του ιστορικού.", "OK");
             }
             finally
             {

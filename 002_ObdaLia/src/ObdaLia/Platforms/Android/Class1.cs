@@ -145,7 +145,7 @@ namespace ObdaLia.Platforms.Android
                     try { ctx.UnregisterReceiver(receiver); } catch { }
                 });
 
-                context.RegisterReceiver(receiver,
+                context.ApplicationContext.RegisterReceiver(receiver,
                     new global::Android.Content.IntentFilter(global::Android.App.DownloadManager.ActionDownloadComplete),
                     global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.UpsideDownCake
                     ? global::Android.Content.ReceiverFlags.Exported
@@ -154,6 +154,7 @@ namespace ObdaLia.Platforms.Android
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine($"Download error: {ex.Message}");
+                global::Android.Widget.Toast.MakeText(context, "Αποτυχία λήψης της ενημέρωσης.", global::Android.Widget.ToastLength.Long).Show();
             }
         }
 

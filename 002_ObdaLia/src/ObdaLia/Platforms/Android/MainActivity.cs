@@ -3,6 +3,7 @@ using Android.Content.PM;
 using Android.OS;
 using Microsoft.Maui.Storage;
 using ObdaLia.Platforms.Android;
+using ObdaLia.Platforms.Android.Permissions;
 using Microsoft.Maui.Platform;
 
 namespace ObdaLia;
@@ -31,6 +32,14 @@ public class MainActivity : MauiAppCompatActivity
 				Preferences.Default.Remove("PendingUpdateUrl");
 				UpdateChecker.ExecuteDownload(this, pendingUrl);
 			}
+		}
+	}
+	public override void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
+	{
+		base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+		if (requestCode == 1001)
+		{
+			BlePermissionsHelper.OnPermissionsAnswered();
 		}
 	}
 }

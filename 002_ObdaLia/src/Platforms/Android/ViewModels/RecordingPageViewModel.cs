@@ -36,12 +36,14 @@ namespace ObdaLia.ViewModels
 
         public class BluePermission : Permissions.BasePlatformPermission
         {
+            // Οι άδειες Bluetooth υπάρχουν από το Android 12 (API 31)
             public override (string androidPermission, bool isRuntime)[] RequiredPermissions =>
+            Build.VERSION.SdkInt >= BuildVersionCodes.S ?
             [
                 ("android.permission.BLUETOOTH_SCAN",true),
                 ("android.permission.BLUETOOTH_CONNECT",true),
                 ("android.permission.BLUETOOTH_ADVERTISE",true)
-            ];
+            ] : [];
         }
 
         private readonly SyncService _syncService;
@@ -173,6 +175,7 @@ namespace ObdaLia.ViewModels
                 else
                     StopAndroidService();
                 IsRecording = false;
+                await StartScanningOnly();
 
                 // Sync
                 await _syncService.PerformSyncAsync();
@@ -180,8 +183,6 @@ namespace ObdaLia.ViewModels
             }
             else
             {
-                // Διακοπή περιοδικής σάρωσης
-                StopScanningOnly();
                 // ΕΠΙΒΕΒΑΙΩΣΕ ΟΤΙ ΤΟ BLUETOOTH ΕΙΝΑΙ ON
                 if (!isFake && !_bleService.EnsureBluetoothEnabled())
                 {
@@ -215,6 +216,8 @@ namespace ObdaLia.ViewModels
                 }
 
 
+                // Διακοπή περιοδικής σάρωσης
+                StopScanningOnly();
                 // 3. ΕΚΚΙΝΗΣΗ ΚΑΤΑΓΡΑΦΗΣ
                 _startTime = DateTime.Now;
                 StartTimeDisplay = _startTime.ToString("g", System.Globalization.CultureInfo.CurrentCulture);

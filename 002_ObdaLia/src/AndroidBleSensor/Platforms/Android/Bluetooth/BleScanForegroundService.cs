@@ -14,6 +14,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Storage;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -235,7 +236,7 @@ namespace ObdaLia.Platforms.Android.Bluetooth
         }
 
         // Πλήρης και αυτόματη μαζική αποθήκευση στη SQLite
-        private Dictionary<string, SensorLog> _latestSensorValues = new Dictionary<string, SensorLog>();
+        private ConcurrentDictionary<string, SensorLog> _latestSensorValues = new ConcurrentDictionary<string, SensorLog>();
 
         private async Task SaveToLocalDb(SensorLog log)
         {

@@ -94,6 +94,7 @@ namespace ObdaLia.Platforms.Android.Bluetooth
             }
             catch (Exception ex)
             {
+                StopScan();
             }
         }
 
@@ -144,6 +145,7 @@ namespace ObdaLia.Platforms.Android.Bluetooth
             }
             catch (Exception ex)
             {
+                StopScan();
             }
         }
 

@@ -111,16 +111,16 @@ namespace ObdaLia.Platforms.Android.Bluetooth
             // Όπως στο LYWSD03MMC (data[11] για τον τύπο event)
             switch (data[11])
             {
-                case 0x04: // Temp
+                case 0x04 when data.Length >= 16: // Temp
                     temp = ((data[15] << 8) | data[14]) / 10.0;
                     break;
-                case 0x06: // Hum
+                case 0x06 when data.Length >= 16: // Hum
                     hum = ((data[15] << 8) | data[14]) / 10.0;
                     break;
                 case 0x0A: // Battery
                     batt = data[14];
                     break;
-                case 0x0D: // Combined Temp & Hum
+                case 0x0D when data.Length >= 18: // Combined Temp & Hum
                     temp = ((data[15] << 8) | data[14]) / 10.0;
                     if (temp > 600) temp -= 6553.6;
                     hum = ((data[17] << 8) | data[16]) / 10.0;

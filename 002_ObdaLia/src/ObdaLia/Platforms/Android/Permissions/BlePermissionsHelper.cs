@@ -11,6 +11,11 @@ namespace ObdaLia.Platforms.Android.Permissions;
 
 public static class BlePermissionsHelper
 {
+    private static TaskCompletionSource<bool>? _answered;
+
+    // Από το MainActivity.OnRequestPermissionsResult, όταν ο χρήστης απαντήσει στο παράθυρο αδειών
+    public static void OnPermissionsAnswered() => _answered?.TrySetResult(true);
+
     public static async Task<bool> RequestBlePermissionsAsync()
     {
         if (OperatingSystem.IsAndroidVersionAtLeast(31))
@@ -37,6 +42,7 @@ public static class BlePermissionsHelper
                 return true;
             }
             var activity = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
+            _answered = new TaskCompletionSource<bool>();
 
             ActivityCompat.RequestPermissions(
                     activity,
@@ -47,7 +53,7 @@ public static class BlePermissionsHelper
                     Manifest.Permission.AccessFineLocation
                     },
                     1001);
-            await Task.Delay(500);
+            await _answered.Task;
 
             return
                  AndroidX.Core.Content.ContextCompat.CheckSelfPermission(
