@@ -132,7 +132,7 @@ namespace Android.OS
 
         public static class VERSION
         {
-            public static BuildVersionCodes SdkInt => BuildVersionCodes.UpsideDownCake;
+            public static BuildVersionCodes SdkInt => (BuildVersionCodes)Phone.SdkLevel;
         }
     }
 
@@ -342,6 +342,7 @@ namespace Android.Content
         public const string NotificationService = "notification";
 
         public string PackageName => "com.company.obdalia";
+        public Context ApplicationContext => Android.App.Application.Context;
         public Android.Content.PM.PackageManager PackageManager { get; } = new();
         public ContentResolver ContentResolver { get; } = new();
         public Android.Content.Res.Resources Resources { get; } = new();
@@ -412,6 +413,7 @@ namespace Android.App
 
         protected internal virtual void OnCreate(Android.OS.Bundle savedInstanceState) { }
         protected internal virtual void OnResume() { }
+        public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Android.Content.PM.Permission[] grantResults) { }
     }
 
     public enum StartCommandResult { NotSticky = 2, Sticky = 1 }
@@ -609,7 +611,10 @@ namespace AndroidX.Core.App
 
     public static class ActivityCompat
     {
-        public static void RequestPermissions(Android.App.Activity activity, string[] permissions, int requestCode) { }
+        // The user answers on the UI thread, after the request has returned.
+        public static void RequestPermissions(Android.App.Activity activity, string[] permissions, int requestCode) =>
+            Phone.Ui.Post(_ => activity.OnRequestPermissionsResult(requestCode, permissions,
+                permissions.Select(p => AndroidX.Core.Content.ContextCompat.CheckSelfPermission(activity, p)).ToArray()), null);
     }
 }
 

@@ -198,6 +198,14 @@ namespace Microsoft.Maui.ApplicationModel
         public abstract class BasePlatformPermission : BasePermission
         {
             public virtual (string androidPermission, bool isRuntime)[] RequiredPermissions => [];
+
+            // The Bluetooth permissions came with Android 12 (API 31): on an older phone they do not exist and are reported denied.
+            private static readonly string[] _sinceAndroid12 = ["android.permission.BLUETOOTH_SCAN", "android.permission.BLUETOOTH_CONNECT", "android.permission.BLUETOOTH_ADVERTISE"];
+
+            public override Task<PermissionStatus> CheckStatusAsync() =>
+                Phone.SdkLevel < 31 && RequiredPermissions.Any(p => _sinceAndroid12.Contains(p.androidPermission))
+                    ? Task.FromResult(PermissionStatus.Denied)
+                    : base.CheckStatusAsync();
         }
 
         public class LocationWhenInUse : BasePlatformPermission { }

@@ -88,6 +88,7 @@ namespace StandIn
         public static bool BatteryOptimizationIgnored = true;
         public static bool InstallAllowed = true;
         public static string AndroidId = "5f2b9c0d41e7a863";
+        public static int SdkLevel = (int)BuildVersionCodes.UpsideDownCake;
 
         public static string Folder { get; private set; }
         public static bool Online { get; private set; } = true;

@@ -103,11 +103,11 @@ public class JobTests
     public void J08_SettingsAreSavedAndShownAgain()
     {
         using var phone = new PhoneSession();
-        var output = phone.Run([.. Login, "tap Ρυθμίσεις", "type IntervalEntry 45", "type LocalRetentionEntry 3", "type ApiSyncIntervalEntry 200",
+        var output = phone.Run([.. Login, "tap Ρυθμίσεις", "type IntervalEntry 90", "type LocalRetentionEntry 3", "type ApiSyncIntervalEntry 200",
             "toggle GpsEnabledSwitch", "tap Αποθήκευση Ρυθμίσεων", "tap Αισθητήρες", "tap Ρυθμίσεις"]);
         Assert.Contains("ALERT Επιτυχία: Οι ρυθμίσεις αποθηκεύτηκαν! [OK]", output);
         var screen = After(output, "tap Ρυθμίσεις");
-        foreach (var shown in new[] { "Solvotor Demo", "[IntervalEntry: 45]", "[ApiSyncIntervalEntry: 200]", "[LocalRetentionEntry: 3]", "[GpsEnabledSwitch: on]" })
+        foreach (var shown in new[] { "Solvotor Demo", "[IntervalEntry: 90]", "[ApiSyncIntervalEntry: 200]", "[LocalRetentionEntry: 3]", "[GpsEnabledSwitch: on]" })
             Assert.Contains(shown, screen);
     }
 

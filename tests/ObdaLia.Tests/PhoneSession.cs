@@ -22,6 +22,7 @@ public sealed class PhoneSession : IDisposable
         "A4:C1:38:44:55:66 181a A4C13844556600C33750 ATC_445566"
     ];
     private static readonly string DefaultAndroidId = Phone.AndroidId;
+    private static readonly int DefaultSdkLevel = Phone.SdkLevel;
 
     private readonly string _root = Directory.CreateTempSubdirectory("obdalia-").FullName;
     private readonly WebApplication _api;
@@ -39,6 +40,7 @@ public sealed class PhoneSession : IDisposable
         ApiUrl = _api.Urls.First();
         Phone.BluetoothOn = Phone.PermissionsGranted = Phone.BatteryOptimizationIgnored = Phone.InstallAllowed = true;
         Phone.AndroidId = DefaultAndroidId;
+        Phone.SdkLevel = DefaultSdkLevel;
         Environment.SetEnvironmentVariable("OBDALIA_DEVICE", Device);
         Environment.SetEnvironmentVariable("OBDALIA_API_URL", ApiUrl);
     }

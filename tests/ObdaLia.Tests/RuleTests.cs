@@ -10,17 +10,20 @@ public class RuleTests
     private const string Recorded = "tap Stop Recording";
 
     [Fact]
-    public void Adverts_AreParsedPerSensorKind_NegativeValues_BatteryMerged_UnknownIgnored()
+    public void Adverts_AreParsedPerSensorKind_NegativeValues_BatteryMerged_UnknownIgnored_ShortXiaomiNoCrash()
     {
         using var phone = new PhoneSession();
         phone.Run(Login);
         phone.WriteDeviceFile("ble-adverts.txt",
+            "A4:C1:38:77:88:99 fe95 5020AA010199887738C1A40D1004E6",
             "A4:C1:38:11:22:33 fe95 5020AA010133221138C1A40D1004F6FFF401",
             "A4:C1:38:11:22:33 fe95 5020AA010133221138C1A40A100164",
             "AC:23:3F:A8:C9:13 ffe1 A1135AFF80",
             "A4:C1:38:44:55:66 181a A4C138445566FFF13750 ATC_445566",
             "11:22:33:44:55:66 1234 00112233445566778899 Άγνωστο");
-        var screen = After(phone.Run("tap Καταγραφή", "wait 3"), "wait 3");
+        var output = phone.Run("tap Καταγραφή", "wait 3");
+        Assert.DoesNotContain("CRASH", output);
+        var screen = After(output, "wait 3");
         Assert.Contains("Ψυγείο 1\n   XI1:A4:C1:38:11:22:33\n   -1.0 °C\n   50 %\n   Μπαταρία 100%", screen);
         Assert.Contains("Καταψύκτης\n   ME9:AC:23:3F:A8:C9:13\n   -0.5 °C\n   0 %\n   Μπαταρία 90%", screen);
         Assert.Contains("Αποθήκη\n   ATC:A4:C1:38:44:55:66\n   -1.5 °C\n   55 %\n   Μπαταρία 80%", screen);
@@ -73,21 +76,25 @@ public class RuleTests
     }
 
     [Fact]
-    public void Settings_OutOfRangeOrNonNumberWarnAndSaveNothing_GpsSwitchOffWithoutPermission()
+    public void Settings_OutOfRangeOrNonNumberWarnAndSaveNothing_GpsSwitchAndStoredGpsOffWithoutPermission()
     {
         using var phone = new PhoneSession();
         var output = phone.Run("type UserEntry nogps", "type PassEntry nogps123", "tap Είσοδος", "tap Ρυθμίσεις",
-            "type IntervalEntry 29", "tap Αποθήκευση Ρυθμίσεων",
-            "type IntervalEntry 30", "type LocalRetentionEntry 0", "tap Αποθήκευση Ρυθμίσεων",
+            "type IntervalEntry 59", "tap Αποθήκευση Ρυθμίσεων",
+            "type IntervalEntry 60", "type LocalRetentionEntry 0", "tap Αποθήκευση Ρυθμίσεων",
             "type LocalRetentionEntry 1", "type ApiSyncIntervalEntry 99", "tap Αποθήκευση Ρυθμίσεων",
             "type ApiSyncIntervalEntry σύντομα", "tap Αποθήκευση Ρυθμίσεων");
         Assert.Contains("[GpsEnabledSwitch: off] (ανενεργό)", After(output, "tap Ρυθμίσεις"));
-        Assert.Contains("ALERT Σφάλμα: Το διάστημα καταγραφής πρέπει να είναι τουλάχιστον 30 δευτερόλεπτα.", output);
+        Assert.Contains("ALERT Σφάλμα: Το διάστημα καταγραφής πρέπει να είναι τουλάχιστον 60 δευτερόλεπτα.", output);
         Assert.Contains("ALERT Σφάλμα: Οι ημέρες διατήρησης πρέπει να είναι τουλάχιστον 1.", output);
         Assert.Contains("ALERT Σφάλμα: Το διάστημα συγχρονισμού πρέπει να είναι τουλάχιστον 100.", output);
         Assert.Contains("ALERT Σφάλμα: Παρακαλώ εισάγετε έγκυρους ακέραιους αριθμούς.", output);
         Assert.DoesNotContain("αποθηκεύτηκαν", output);
         Assert.Empty(phone.Prefs().Keys.Intersect(["RecordingInterval", "LocalDaysToKeep", "ApiSyncInterval"]));
+
+        phone.SetPrefs(("GpsEnabled", "True"));
+        Assert.Contains("[GpsEnabledSwitch: off] (ανενεργό)", After(phone.Run("tap Ρυθμίσεις"), "tap Ρυθμίσεις"));
+        Assert.Equal("False", phone.Prefs()["GpsEnabled"]);
     }
 
     [Fact]
@@ -134,7 +141,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void Recording_BluetoothOffOrRefusedPermissionsWarnAndStartNoService()
+    public void Recording_BluetoothOffOrRefusedPermissionsWarnAndStartNoService_Android11AsksNoBluetoothPermission()
     {
         using var phone = new PhoneSession();
         phone.Run(Login);
@@ -149,6 +156,10 @@ public class RuleTests
         Assert.Contains("ALERT Σφάλμα: Απαιτούνται άδειες για την καταγραφή. [OK]", output);
         Assert.DoesNotContain("NOTIFICATION", output);
         Assert.Contains("[Start Recording]", After(output, "tap Start Recording"));
+
+        Phone.PermissionsGranted = true;
+        Phone.SdkLevel = 30;
+        Assert.Contains("NOTIFICATION Solvotor Sensor Recording", phone.Run("tap Καταγραφή", "tap Start Recording"));
     }
 
     [Fact]
