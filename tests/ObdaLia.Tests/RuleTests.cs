@@ -31,17 +31,18 @@ public class RuleTests
     }
 
     [Fact]
-    public void Saving_GpsReadingOnlyWithGpsEnabledAndAFix()
+    public void Saving_GpsReadingOnlyWithGpsEnabledAndAFix_NothingForASensorWithoutValues()
     {
         using var phone = new PhoneSession();
         phone.Run(Login);
         phone.SetPrefs(("RecordingInterval", "1"), ("GpsEnabled", "True"));
-        phone.WriteDeviceFile("ble-adverts.txt", Adverts);
+        phone.WriteDeviceFile("ble-adverts.txt", [.. Adverts, "A4:C1:38:77:88:99 fe95 5020AA010199887738C1A40A100164"]);
         phone.WriteDeviceFile("location.txt", "37.983810 23.727539");
         phone.Run("tap Καταγραφή", "tap Start Recording", "wait 3", Recorded);
         var saved = phone.Readings();
         Assert.Contains(saved, r => r.Mac == "ATC:A4:C1:38:44:55:66" && r.MeasurementTypeId == 3 && r.Value == "37.983810;23.727539");
         Assert.DoesNotContain(saved, r => r.Mac == "ME9:AC:23:3F:A8:C9:13" && r.MeasurementTypeId == 2);
+        Assert.DoesNotContain(saved, r => r.Mac == "XI1:A4:C1:38:77:88:99" && r.MeasurementTypeId != 3);
 
         File.Delete(Path.Combine(phone.Device, "location.txt"));
         phone.Run("tap Καταγραφή", "tap Start Recording", "wait 3", Recorded);

@@ -249,18 +249,21 @@ namespace ObdaLia.Platforms.Android.Bluetooth
                 var currentTimestamp = DateTime.Now;
 
                 // 1. Αποθήκευση Θερμοκρασίας (MeasurementTypeId = 1)
-                datapoints.Add(new SensorDataPoint
+                if (!double.IsNaN(log.Temperature))
                 {
-                    Mac = log.Mac,
-                    MeasurementTypeId = 1,
-                    Value = log.Temperature.ToString("F2"),
-                    Battery = log.Battery,
-                    Timestamp = currentTimestamp,
-                    IsSent = false
-                });
+                    datapoints.Add(new SensorDataPoint
+                    {
+                        Mac = log.Mac,
+                        MeasurementTypeId = 1,
+                        Value = log.Temperature.ToString("F2"),
+                        Battery = log.Battery,
+                        Timestamp = currentTimestamp,
+                        IsSent = false
+                    });
+                }
 
                 // 2. Αποθήκευση Υγρασίας (MeasurementTypeId = 2)
-                if (log.Moisture != 0)
+                if (log.Moisture != 0 && !double.IsNaN(log.Moisture))
                 {
                     datapoints.Add(new SensorDataPoint
                     {
