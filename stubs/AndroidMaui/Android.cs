@@ -592,7 +592,7 @@ namespace AndroidX.Core.App
 {
     public class NotificationCompat
     {
-        public const int ForegroundServiceBehaviorImmediate = 1;
+        public const int ForegroundServiceImmediate = 1;
 
         public class Builder
         {

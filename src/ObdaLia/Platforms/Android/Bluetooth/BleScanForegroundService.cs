@@ -105,7 +105,7 @@ namespace ObdaLia.Platforms.Android.Bluetooth
                 .SetContentIntent(pendingIntent)
                 .SetOngoing(true)
                 .SetPriority((int)NotificationPriority.Max)
-                .SetForegroundServiceBehavior((int)NotificationCompat.ForegroundServiceBehaviorImmediate)
+                .SetForegroundServiceBehavior(NotificationCompat.ForegroundServiceImmediate)
                 .Build();
 
             StartForeground(NotificationId, notification);
