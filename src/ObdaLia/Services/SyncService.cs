@@ -40,8 +40,6 @@ namespace ObdaLia.Services
                 var customerId = Preferences.Default.Get("CustomerID", string.Empty);
                 if (string.IsNullOrEmpty(customerId)) return;
 
-                var deviceId = $"{DeviceInfo.Current.Name}_{customerId}";
-
                 bool hasMoreData = true;
                 while (hasMoreData)
                 {
