@@ -13,9 +13,9 @@ public partial class HistoryPage : ContentPage
 		var vm = new HistoryPageViewModel();
 		BindingContext = vm;
 
-		this.Loaded += async (_, __) => await IMPLOAD();
+		this.Loaded += async (_, __) => await OnPageLoadedAsync();
 	}
-	async Task IMPLOAD()
+	async Task OnPageLoadedAsync()
     {
         double bottomInset = this.SafeAreaInsets().Bottom;
     }

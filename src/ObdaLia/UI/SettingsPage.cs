@@ -20,8 +20,8 @@ namespace ObdaLia.UI
             base.OnAppearing();
 
             // Ορισμός κατάστασης UI GPS βάσει του δικαιώματος χρήσης GPS
-            string allowedIdsRaw = Preferences.Default.Get(ENPrefs.AllowGps.ToString(), "0");
-            bool isAllowed = allowedIdsRaw == "1";
+            string allowGpsRaw = Preferences.Default.Get(ENPrefs.AllowGps.ToString(), "0");
+            bool isAllowed = allowGpsRaw == "1";
 
             GpsEnabledSwitch.IsEnabled = isAllowed; // Εφαρμογή απενεργοποίησης στο UI
             GpsEnabledSwitch.IsToggled = Preferences.Default.Get("GpsEnabled", false);
@@ -36,11 +36,11 @@ namespace ObdaLia.UI
             // --- ΦΟΡΤΩΣΗ ΠΑΡΑΜΕΤΡΩΝ ---
             int interval = Preferences.Default.Get("RecordingInterval", 240);
             int retention = Preferences.Default.Get("LocalDaysToKeep", 7);
-            int apiSyncMinutes = Preferences.Default.Get("ApiSyncInterval", 500);
+            int apiSyncSeconds = Preferences.Default.Get("ApiSyncInterval", 500);
 
             IntervalEntry.Text = interval.ToString();
             LocalRetentionEntry.Text = retention.ToString();
-            ApiSyncIntervalEntry.Text = apiSyncMinutes.ToString();
+            ApiSyncIntervalEntry.Text = apiSyncSeconds.ToString();
         }
 
         private void OnGpsToggled(object sender, ToggledEventArgs e)
@@ -51,12 +51,12 @@ namespace ObdaLia.UI
         private async void OnSaveSettingsClicked(object sender, EventArgs e)
         {
             // int.TryParse για να επιτρέψουμε στο Entry να είναι κενό προσωρινά
-            if (int.TryParse(IntervalEntry.Text, out int val) &&
+            if (int.TryParse(IntervalEntry.Text, out int interval) &&
                 int.TryParse(LocalRetentionEntry.Text, out int keepDays) &&
-                int.TryParse(ApiSyncIntervalEntry.Text, out int apiSyncMin))
+                int.TryParse(ApiSyncIntervalEntry.Text, out int apiSyncSeconds))
             {
                 // Έλεγχος ορίων
-                if (val < MinInterval)
+                if (interval < MinInterval)
                 {
                     await DisplayAlert("Σφάλμα", $"Το διάστημα καταγραφής πρέπει να είναι τουλάχιστον {MinInterval} δευτερόλεπτα.", "OK");
                     return;
@@ -66,16 +66,16 @@ namespace ObdaLia.UI
                     await DisplayAlert("Σφάλμα", $"Οι ημέρες διατήρησης πρέπει να είναι τουλάχιστον {MinRetention}.", "OK");
                     return;
                 }
-                if (apiSyncMin < MinSyncInterval)
+                if (apiSyncSeconds < MinSyncInterval)
                 {
                     await DisplayAlert("Σφάλμα", $"Το διάστημα συγχρονισμού πρέπει να είναι τουλάχιστον {MinSyncInterval}.", "OK");
                     return;
                 }
 
                 // Αποθήκευση όλων των ρυθμίσεων τοπικά
-                Preferences.Default.Set("RecordingInterval", val);
+                Preferences.Default.Set("RecordingInterval", interval);
                 Preferences.Default.Set("LocalDaysToKeep", keepDays);
-                Preferences.Default.Set("ApiSyncInterval", apiSyncMin);
+                Preferences.Default.Set("ApiSyncInterval", apiSyncSeconds);
                 Preferences.Default.Set("GpsEnabled", GpsEnabledSwitch.IsToggled);
 
                 await DisplayAlert("Επιτυχία", "Οι ρυθμίσεις αποθηκεύτηκαν!", "OK");

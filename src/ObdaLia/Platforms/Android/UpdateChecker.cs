@@ -16,17 +16,17 @@ namespace ObdaLia.Platforms.Android
             try
             {
                 using var client = new HttpClient();
-                var json = await client.GetFromJsonAsync<UpdateResponse>(ApiUrl);
-                if (json == null) return;
+                var update = await client.GetFromJsonAsync<UpdateResponse>(ApiUrl);
+                if (update == null) return;
                 // Παίρνουμε την τρέχουσα έκδοση της εφαρμογής με τον τρόπο του Android
                 string? currentVersion = context.PackageManager.GetPackageInfo(context.PackageName, 0).VersionName;
 
                 if (string.IsNullOrEmpty(currentVersion)) return;
 
                 // Σύγκριση εκδόσεων
-                if (Version.Parse(json.Version) > Version.Parse(currentVersion))
+                if (Version.Parse(update.Version) > Version.Parse(currentVersion))
                 {
-                    var exists = await RemoteFileExists(json.Url);
+                    var exists = await RemoteFileExists(update.Url);
                     if (!exists)
                     {
                         return;
@@ -38,12 +38,12 @@ namespace ObdaLia.Platforms.Android
                         {
                             var builder = new global::Android.App.AlertDialog.Builder(activity);
                             builder.SetTitle("Νέα έκδοση διαθέσιμη");
-                            builder.SetMessage($"Υπάρχει νέα έκδοση ({json.Version}). Θέλετε να την κατεβάσετε;");
-                            builder.SetCancelable(!json.Mandatory);
+                            builder.SetMessage($"Υπάρχει νέα έκδοση ({update.Version}). Θέλετε να την κατεβάσετε;");
+                            builder.SetCancelable(!update.Mandatory);
 
-                            builder.SetPositiveButton("Ναι", (sender, args) => StartDownload(activity, json.Url));
+                            builder.SetPositiveButton("Ναι", (sender, args) => StartDownload(activity, update.Url));
 
-                            if (!json.Mandatory)
+                            if (!update.Mandatory)
                             {
                                 builder.SetNegativeButton("Όχι", (sender, args) => { });
                             }

@@ -34,7 +34,7 @@ namespace ObdaLia.ViewModels
             return true;
         }
 
-        public class BluePermission : Permissions.BasePlatformPermission
+        public class BluetoothPermission : Permissions.BasePlatformPermission
         {
             // Οι άδειες Bluetooth υπάρχουν από το Android 12 (API 31)
             public override (string androidPermission, bool isRuntime)[] RequiredPermissions =>
@@ -368,7 +368,7 @@ namespace ObdaLia.ViewModels
                 {
                     // 1. Έλεγχος Bluetooth (Android 12+)
                     // Σημείωση: Στο Android 13 το Location είναι υποχρεωτικό για scan, στα νεότερα όχι.
-                    var btStatus = await Permissions.RequestAsync<BluePermission>();
+                    var btStatus = await Permissions.RequestAsync<BluetoothPermission>();
                     if (btStatus != PermissionStatus.Granted) return btStatus;
 
                     // 2. Έλεγχος Location (Πάντα απαραίτητο για τον Foreground Service location)
